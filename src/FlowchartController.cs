@@ -203,7 +203,7 @@ public class FlowchartController : MonoBehaviour {
         } while (currentBlock != null && !currentBlock.BlockName.Equals (block.BlockName));
 
         //End
-        if (!string.IsNullOrEmpty (prevBlockName) && !PlayerPrefs.HasKey (block.BlockName)) {
+        if (!string.IsNullOrEmpty (prevBlockName) && !PlayerPrefs.HasKey (prevBlockName)) {
             if (choice0.Equals (block.BlockName)) {
                 PlayerPrefs.SetInt (prevBlockName, 0);
             } else {
