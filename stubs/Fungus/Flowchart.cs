@@ -133,7 +133,9 @@ namespace Fungus {
         }
 
         public override void GetConnectedBlocks (ref List<Block> connectedBlocks) {
-            connectedBlocks.Add (targetBlock);
+            if (targetBlock != null) {
+                connectedBlocks.Add (targetBlock);
+            }
         }
     }
 
@@ -148,7 +150,9 @@ namespace Fungus {
         }
 
         public override void GetConnectedBlocks (ref List<Block> connectedBlocks) {
-            connectedBlocks.Add (targetBlock);
+            if (targetBlock != null) {
+                connectedBlocks.Add (targetBlock);
+            }
         }
     }
 
