@@ -528,9 +528,9 @@ public class FlowchartController : MonoBehaviour {
         }
     }
 
-    void OnApplicationFocus (bool pauseStatus) {
+    void OnApplicationFocus (bool hasFocus) {
         WatchFFSave ();
-        if (pauseStatus == false) {
+        if (hasFocus) {
             if (writer.IsWriting && Epoch.SecondsElapsed (PlayerPrefs.GetInt ("QuitTime")) > lastWait) {
                 writeUpToCurrentTime ();
             } else {
@@ -551,11 +551,12 @@ public class FlowchartController : MonoBehaviour {
             lastWait = 0;
             Menu mCmd = command as Menu;
             // Menus arrive one option at a time. The first option text is held back until the
-            // second arrives, and then both are sent as one choice entry.
+            // second arrives, and then both are sent as one choice entry. A missing localized string
+            // falls back to the standard text.
             if (menuInTheWings.Length == 0) {
-                menuInTheWings = WriterWithHistory.GetTextFromString(Localization.GetLocalizedString(mCmd.GetStringId()));
+                menuInTheWings = WriterWithHistory.GetTextFromString(Localization.GetLocalizedString(mCmd.GetStringId()) ?? mCmd.GetStandardText());
             } else {
-                watchMessage.Add(new WatchMessage.WatchUpdate(menuInTheWings, WriterWithHistory.GetTextFromString(Localization.GetLocalizedString(mCmd.GetStringId())), true,
+                watchMessage.Add(new WatchMessage.WatchUpdate(menuInTheWings, WriterWithHistory.GetTextFromString(Localization.GetLocalizedString(mCmd.GetStringId()) ?? mCmd.GetStandardText()), true,
                 "white"));
                 menuInTheWings = string.Empty;
                 WatchSDK.SendMessage(watchMessage.ToString());
@@ -566,8 +567,9 @@ public class FlowchartController : MonoBehaviour {
             BackgroundWatchHandler.waitingOnChoice = false;
             atOption = false;
             Say sCmd = command as Say;
-            watchMessage.Add (new WatchMessage.WatchUpdate (WriterWithHistory.GetTextFromString (Localization.GetLocalizedString (sCmd.GetStringId ())),
-                string.Empty, false, WriterWithHistory.GetColorString (Localization.GetLocalizedString (sCmd.GetStringId ()))));
+            string sayText = Localization.GetLocalizedString (sCmd.GetStringId ()) ?? sCmd.GetStandardText ();
+            watchMessage.Add (new WatchMessage.WatchUpdate (WriterWithHistory.GetTextFromString (sayText),
+                string.Empty, false, WriterWithHistory.GetColorString (sayText)));
             menuInTheWings = string.Empty;
             WatchSDK.SendMessage (watchMessage.ToString ());
         } else if (command is SavePoint) {

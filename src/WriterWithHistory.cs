@@ -171,8 +171,9 @@ public class WriterWithHistory : Writer {
         List<TextTagToken> tokens = TextTagParser.Tokenize (content);
         foreach (TextTagToken token in tokens) {
             if (token.type == TokenType.ColorStart && token.paramList.Count == 1) {
-                // A color name missing from the table throws KeyNotFoundException.
-                return colors[token.paramList[0]];
+                // A color name missing from the table gives the default color.
+                Color color;
+                return colors.TryGetValue (token.paramList[0], out color) ? color : colors["blue"];
             }
         }
         return colors["blue"];

@@ -81,6 +81,7 @@ public class GameTests {
         Assert.Null (WriterWithHistory.GetTextFromString ("{w=2}"));
         Assert.Equal (Color.red, WriterWithHistory.GetColorFromString ("{color=red}Help!{/color}"));
         Assert.Equal (WriterWithHistory.colors["blue"], WriterWithHistory.GetColorFromString ("Help!"));
+        Assert.Equal (WriterWithHistory.colors["blue"], WriterWithHistory.GetColorFromString ("{color=yellow}Sun{/color}"));
         Assert.Equal ("green", WriterWithHistory.GetColorString ("{color=green}Up!{/color}"));
         Assert.Equal ("blue", WriterWithHistory.GetColorString (string.Empty));
         Assert.Equal (3f, WriterWithHistory.GetWaitFromString ("{w=2}{w}"));
@@ -89,14 +90,20 @@ public class GameTests {
     [Fact]
     public void LinesAndMenuPairsReachTheWatch () {
         NewGame ();
-        List<object> messages = (List<object>)((Dictionary<string, object>)Json.Deserialize (WatchSDK.lastMessage))["messages"];
-        Assert.Equal (20, messages.Count);
-        Dictionary<string, object> line = (Dictionary<string, object>)messages[18];
-        Dictionary<string, object> menu = (Dictionary<string, object>)messages[19];
-        Assert.Equal (new object[] { "My ship went down.", false, "red" }, new[] { line["text"], line["choice"], line["color"] });
-        Assert.Equal (new object[] { "Who are you?", "Are you hurt?", true }, new[] { menu["text"], menu["text2"], menu["choice"] });
-        Assert.Equal ("START", BackgroundWatchHandler.watchProgressBlock.BlockName);
-        Assert.True (BackgroundWatchHandler.waitingOnChoice);
+        for (int pass = 0; pass < 2; pass++) {
+            List<object> messages = (List<object>)((Dictionary<string, object>)Json.Deserialize (WatchSDK.lastMessage))["messages"];
+            Assert.Equal (20, messages.Count);
+            Dictionary<string, object> line = (Dictionary<string, object>)messages[18];
+            Dictionary<string, object> menu = (Dictionary<string, object>)messages[19];
+            Assert.Equal (new object[] { "My ship went down.", false, "red" }, new[] { line["text"], line["choice"], line["color"] });
+            Assert.Equal (new object[] { "Who are you?", "Are you hurt?", true }, new[] { menu["text"], menu["text2"], menu["choice"] });
+            Assert.Equal ("START", BackgroundWatchHandler.watchProgressBlock.BlockName);
+            Assert.True (BackgroundWatchHandler.waitingOnChoice);
+            // Again after a restart in a language with no strings of its own: the story's text is sent.
+            PlayerPrefs.SetString ("_Language", "zh");
+            Host.Launch ();
+            Host.PlayUntilIdle ();
+        }
     }
 
     [Fact]
@@ -169,6 +176,11 @@ public class GameTests {
         Assert.Equal (FlowchartController.watchMessage.ToString (), WatchSDK.lastMessage);
         PlayerPrefs.SetInt ("QuitTime", Epoch.Current () - 1000);
         Controller.gameObject.SendMessage ("OnApplicationPause", false);
+        Assert.True (Controller.FastForward);
+        Controller.FastForward = false;
+        Controller.gameObject.SendMessage ("OnApplicationFocus", false);
+        Assert.False (Controller.FastForward);
+        Controller.gameObject.SendMessage ("OnApplicationFocus", true);
         Assert.True (Controller.FastForward);
     }
 
