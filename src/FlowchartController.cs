@@ -553,10 +553,11 @@ public class FlowchartController : MonoBehaviour {
             // Menus arrive one option at a time. The first option text is held back until the
             // second arrives, and then both are sent as one choice entry. A missing localized string
             // falls back to the standard text.
+            string optionText = WriterWithHistory.GetTextFromString(Localization.GetLocalizedString(mCmd.GetStringId()) ?? mCmd.GetStandardText());
             if (menuInTheWings.Length == 0) {
-                menuInTheWings = WriterWithHistory.GetTextFromString(Localization.GetLocalizedString(mCmd.GetStringId()) ?? mCmd.GetStandardText());
+                menuInTheWings = optionText;
             } else {
-                watchMessage.Add(new WatchMessage.WatchUpdate(menuInTheWings, WriterWithHistory.GetTextFromString(Localization.GetLocalizedString(mCmd.GetStringId()) ?? mCmd.GetStandardText()), true,
+                watchMessage.Add(new WatchMessage.WatchUpdate(menuInTheWings, optionText, true,
                 "white"));
                 menuInTheWings = string.Empty;
                 WatchSDK.SendMessage(watchMessage.ToString());

@@ -91,6 +91,12 @@ public class GameTests {
     public void LinesAndMenuPairsReachTheWatch () {
         NewGame ();
         for (int pass = 0; pass < 2; pass++) {
+            if (pass == 1) {
+                // Again after a restart in a language with no strings of its own: the story's text is sent.
+                PlayerPrefs.SetString ("_Language", "zh");
+                Host.Launch ();
+                Host.PlayUntilIdle ();
+            }
             List<object> messages = (List<object>)((Dictionary<string, object>)Json.Deserialize (WatchSDK.lastMessage))["messages"];
             Assert.Equal (20, messages.Count);
             Dictionary<string, object> line = (Dictionary<string, object>)messages[18];
@@ -99,10 +105,6 @@ public class GameTests {
             Assert.Equal (new object[] { "Who are you?", "Are you hurt?", true }, new[] { menu["text"], menu["text2"], menu["choice"] });
             Assert.Equal ("START", BackgroundWatchHandler.watchProgressBlock.BlockName);
             Assert.True (BackgroundWatchHandler.waitingOnChoice);
-            // Again after a restart in a language with no strings of its own: the story's text is sent.
-            PlayerPrefs.SetString ("_Language", "zh");
-            Host.Launch ();
-            Host.PlayUntilIdle ();
         }
     }
 
