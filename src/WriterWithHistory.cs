@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Text;
 using Fungus;
 using UnityEngine;
 using UnityEngine.UI;
@@ -31,9 +30,9 @@ public class WriterWithHistory : Writer {
         // Lines that hold only tags, such as pure waits, write into the shared waitBox instead of
         // creating an empty bubble.
         if (!string.IsNullOrEmpty (GetTextFromString (content))) {
-            GameObject ta = Instantiate (textBox, textParent);
-            ta.transform.SetAsLastSibling ();
-            textUI = ta.transform.Find ("Text").GetComponent<Text> ();
+            GameObject newText = Instantiate (textBox, textParent);
+            newText.transform.SetAsLastSibling ();
+            textUI = newText.transform.Find ("Text").GetComponent<Text> ();
         } else {
             textUI = waitBox;
         }
@@ -81,7 +80,7 @@ public class WriterWithHistory : Writer {
             // one letter to our stringbuilder, at the writing speed specified.
             PartitionString (writeWholeWords, param, i);
             ConcatenateString (startText);
-            Text = ((StringBuilder)outputString).ToString ();
+            Text = outputString.ToString ();
             NotifyGlyph ();
 
             // In instant mode every character is still built, but no punctuation pause or speed
@@ -226,14 +225,14 @@ public class WriterWithHistory : Writer {
                     paramVal = token.paramList[0];
                 }
 
-                float f = 1f;
+                float wait = 1f;
                 // A missing or unparsable wait parameter counts as 1 second; for example,
                 // "{w=2}{w}" totals 3.
-                if (!float.TryParse (paramVal, out f)) {
-                    f = 1f;
+                if (!float.TryParse (paramVal, out wait)) {
+                    wait = 1f;
                 }
 
-                duration += f;
+                duration += wait;
             }
         }
 
