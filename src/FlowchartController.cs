@@ -139,20 +139,20 @@ public class FlowchartController : MonoBehaviour {
             return;
         }
 
-        string str = PlayerPrefs.GetString ("CurrentBlock");
+        string currentBlockName = PlayerPrefs.GetString ("CurrentBlock");
         PlayerPrefs.DeleteKey ("CurrentBlock");
-        PlayerPrefs.SetString ("backup", str);
+        PlayerPrefs.SetString ("backup", currentBlockName);
         PlayerPrefs.SetInt ("registeredForNotifs", 1);
         PlayerPrefs.Save ();
 
-        if (!string.IsNullOrEmpty (str)) {
+        if (!string.IsNullOrEmpty (currentBlockName)) {
             Block ffBlock;
-            if ((ffBlock = flowchart1.FindBlock (str)) == null) {
-                ffBlock = flowchart2.FindBlock (str);
+            if ((ffBlock = flowchart1.FindBlock (currentBlockName)) == null) {
+                ffBlock = flowchart2.FindBlock (currentBlockName);
             }
 
             if (ffBlock == null) {
-                ffBlock = flowchart3.FindBlock (str);
+                ffBlock = flowchart3.FindBlock (currentBlockName);
             }
 
             if (ffBlock != null) {
@@ -225,18 +225,18 @@ public class FlowchartController : MonoBehaviour {
             index++;
         }
 
-        string BlockName = PlayerPrefs.GetString ("HistoryBlockName" + index, string.Empty);
-        if (BlockName.Equals (string.Empty)) {
+        string blockName = PlayerPrefs.GetString ("HistoryBlockName" + index, string.Empty);
+        if (blockName.Equals (string.Empty)) {
             return null;
         }
 
         Block nextBlock;
-        if ((nextBlock = flowchart1.FindBlock (BlockName)) == null) {
-            nextBlock = flowchart2.FindBlock (BlockName);
+        if ((nextBlock = flowchart1.FindBlock (blockName)) == null) {
+            nextBlock = flowchart2.FindBlock (blockName);
         }
 
         if (nextBlock == null) {
-            nextBlock = flowchart3.FindBlock (BlockName);
+            nextBlock = flowchart3.FindBlock (blockName);
         }
 
         if (nextBlock == null) {
@@ -542,10 +542,10 @@ public class FlowchartController : MonoBehaviour {
     /// <summary>
     /// Mirrors each running command to the watch and counts down the fast-forward budget.
     /// </summary>
-    void OnCommandExecute (Block block, Command command, int CommandIndex, int maxCommandIndex) {
+    void OnCommandExecute (Block block, Command command, int commandIndex, int maxCommandIndex) {
         if (command is Menu) {
             BackgroundWatchHandler.watchProgressBlock = block;
-            BackgroundWatchHandler.watchProgressIndex = CommandIndex;
+            BackgroundWatchHandler.watchProgressIndex = commandIndex;
             BackgroundWatchHandler.waitingOnChoice = true;
             atOption = true;
             lastWait = 0;
@@ -564,7 +564,7 @@ public class FlowchartController : MonoBehaviour {
             }
         } else if (command is Say) {
             BackgroundWatchHandler.watchProgressBlock = block;
-            BackgroundWatchHandler.watchProgressIndex = CommandIndex;
+            BackgroundWatchHandler.watchProgressIndex = commandIndex;
             BackgroundWatchHandler.waitingOnChoice = false;
             atOption = false;
             Say sCmd = command as Say;
@@ -669,8 +669,8 @@ public class FlowchartController : MonoBehaviour {
     public class BackupData {
         public string currentBlock;
 
-        public BackupData (string str) {
-            currentBlock = str;
+        public BackupData (string currentBlock) {
+            this.currentBlock = currentBlock;
         }
     }
 }
