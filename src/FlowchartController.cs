@@ -367,12 +367,12 @@ public class FlowchartController : MonoBehaviour {
             GameObject.Find ("UIController").GetComponent<UIController> ().OnClickPlay ();
         }
 
-        string blockName1; int index1;
+        int saveIndex;
         if (resumed) {
-            SplitSaveKey (saveKey, out blockName1, out index1);
+            SplitSaveKey (saveKey, out _, out saveIndex);
             // Reaching a block's first command stamps the time that later fast-forwards measure
             // from.
-            if (index1 == 0) {
+            if (saveIndex == 0) {
                 PlayerPrefs.SetInt ("QuitTime", Epoch.Current ());
                 PlayerPrefs.Save ();
             }
@@ -385,7 +385,6 @@ public class FlowchartController : MonoBehaviour {
         if (string.IsNullOrEmpty (blockName)) {
             return;
         }
-        List<Block> blocks = new List<Block> (1);
         Block current = flowchart1.FindBlock ("START");
         // Parses whole blocks, following the chosen branches, until the saved block is reached;
         // then parses that block only up to the saved command index.
