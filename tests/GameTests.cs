@@ -7,7 +7,7 @@ using Xunit;
 [assembly: CollectionBehavior (DisableTestParallelization = true)]
 
 /// <summary>
-/// The game's jobs, each run through the scene of the start, then the rules they rest on. Each
+/// What the game does, each run through the scene of the start, then the rules it rests on. Each
 /// test begins with a fresh install: no prefs, the app launched to its title.
 /// </summary>
 public class GameTests {
